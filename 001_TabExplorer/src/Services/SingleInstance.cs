@@ -33,7 +33,7 @@ public static class SingleInstance
     /// Tries up to four times, each waiting 500 ms to connect plus a 150 ms pause, roughly 2.6
     /// seconds in total, while the primary may be between listening rounds.
     /// </summary>
-    public static bool SendToExisting(string path)
+    public static bool SendToExisting(string? path)
     {
         for (var attempt = 0; attempt < 4; attempt++)
         {
