@@ -36,8 +36,21 @@ public sealed class PinServiceTests : IDisposable
     {
         PinService.Pin(_dir);
 
-        PinService.Pin(KnownFolders.ThisPC);
-        PinService.Pin(KnownFolders.Pinned);
+        // The sentinels are refused even where a folder of that name exists, as one may on Linux.
+        var working = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _dir;
+        try
+        {
+            foreach (var special in new[] { KnownFolders.ThisPC, KnownFolders.Pinned })
+            {
+                Directory.CreateDirectory(special);
+                PinService.Pin(special);
+            }
+        }
+        finally
+        {
+            Environment.CurrentDirectory = working;
+        }
         PinService.Pin("  ");
         PinService.Pin(Path.Combine(_dir, "missing"));
         PinService.Pin(_dir.ToUpperInvariant());
