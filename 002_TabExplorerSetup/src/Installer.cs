@@ -77,16 +77,27 @@ public static class Installer
         TryDelete(start);
         TryDelete(desktop);
 
+        // The folder the user installed to, as RegisterUninstall recorded it, read before its key goes.
+        string dir;
+        using (var uninstallKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TabExplorer"))
+            dir = uninstallKey?.GetValue("InstallLocation") as string ?? DefaultDirectory;
+
         try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\TabExplorer", false); }
         catch { /* best effort */ }
 
         // Remove the installed folder, clearing read-only attributes first.
-        var dir = DefaultDirectory;
         try
         {
             // Directory.Delete with recursion fails on read-only files, so their attributes are
             // cleared first.
             if (!Directory.Exists(dir)) return;
+            // The uninstall string runs the installer.exe in this folder, and a running exe can't be
+            // deleted, only moved: it goes to the temp folder so that the folder can go whole.
+            var self = Environment.ProcessPath;
+            if (self is not null && string.Equals(Path.GetFullPath(self), Path.GetFullPath(Path.Combine(dir, "installer.exe")), StringComparison.OrdinalIgnoreCase))
+            {
+                try { File.Move(self, Path.Combine(Path.GetTempPath(), $"TabExplorer-uninstall-{Guid.NewGuid():N}.exe")); } catch { }
+            }
             foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
             {
                 try { File.SetAttributes(f, FileAttributes.Normal); } catch { }

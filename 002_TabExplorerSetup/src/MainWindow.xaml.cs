@@ -28,9 +28,10 @@ public partial class MainWindow : Window
 
         try
         {
-            // Pre-kill TabExplorer.exe if the user is updating a running copy.
+            // Pre-kill TabExplorer.exe if the user is updating a running copy, and wait until it has
+            // exited, as Kill returns before then and its files stay locked until it has.
             foreach (var p in Process.GetProcessesByName("TabExplorer"))
-                try { p.Kill(); } catch { }
+                try { p.Kill(); await p.WaitForExitAsync(); } catch { }
 
             // Install runs off the UI thread so the indeterminate progress bar keeps animating;
             // exceptions resurface at this await.

@@ -40,7 +40,8 @@ public static class ExplorerAssociation
 
         var s = AppSettings.Current;
         // Backups are read before Register overwrites the default verb. The ??= keeps the first
-        // captured value, so a repeat Enable doesn't record our own verb as the previous handler.
+        // captured value; where that was no default at all, a repeat Enable records our own verb,
+        // which Unregister takes as no previous handler.
         s.DirectoryShellBackup ??= ReadDefault(@"Software\Classes\Directory\shell");
         s.DriveShellBackup ??= ReadDefault(@"Software\Classes\Drive\shell");
         s.FolderShellBackup ??= ReadDefault(@"Software\Classes\Folder\shell");
@@ -84,18 +85,18 @@ public static class ExplorerAssociation
     }
 
     /// <summary>
-    /// Null or empty backup means there was no default before, so the value is removed. A backup
-    /// equal to Verb is skipped because it would point at the key deleted just below.
+    /// Null or empty backup means there was no default before, so the value is removed. So does a
+    /// backup equal to Verb, which would point at the key deleted just below.
     /// </summary>
     private static void Unregister(string classRoot, string? backup)
     {
         using var shell = Registry.CurrentUser.CreateSubKey($@"{classRoot}\shell");
 
-        if (string.IsNullOrEmpty(backup))
+        if (string.IsNullOrEmpty(backup) || string.Equals(backup, Verb, StringComparison.OrdinalIgnoreCase))
         {
             try { shell.DeleteValue("", throwOnMissingValue: false); } catch { }
         }
-        else if (!string.Equals(backup, Verb, StringComparison.OrdinalIgnoreCase))
+        else
         {
             shell.SetValue("", backup);
         }

@@ -17,7 +17,7 @@ public static class PinService
 
     /// <summary>
     /// Rebuilds Items from the store; any read or parse failure leaves the list empty or partly
-    /// filled and is swallowed.
+    /// filled and is swallowed, and the unreadable store is moved aside to pins.json.bak where it can.
     /// </summary>
     public static void Load()
     {
@@ -45,6 +45,8 @@ public static class PinService
         }
         catch
         {
+            // Else the next Persist would overwrite the store, and every pin in it would be lost.
+            try { File.Move(StorePath(), StorePath() + ".bak", overwrite: true); } catch { }
         }
         finally
         {

@@ -86,20 +86,27 @@ public static class UpdateService
     }
 
     /// <summary>
-    /// Downloads the installer to the temp folder and starts it.
+    /// Downloads the installer to a new file in the temp folder and starts it. Throws, running
+    /// nothing, where the manifest names an installer that is not on the update server over https.
     /// </summary>
     public static async Task RunUpdateAsync()
     {
         string? url = Available?.Installer;
         if (string.IsNullOrWhiteSpace(url)) url = "https://updates.example/explore/installer.exe";
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? installer) || installer.Scheme != Uri.UriSchemeHttps ||
+            !string.Equals(installer.Host, new Uri(ManifestUrl).Host, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"The update's installer is not on the update server: {url}");
 
-        string dest = Path.Combine(Path.GetTempPath(), "TabExplorer-Setup.exe");
+        // A new name each time, so no file that was placed or left there beforehand is run.
+        string dest = Path.Combine(Path.GetTempPath(), $"TabExplorer-Setup-{Guid.NewGuid():N}.exe");
         using HttpClient http = new() { Timeout = TimeSpan.FromMinutes(10) };
-        byte[] bytes = await http.GetByteArrayAsync(url).ConfigureAwait(false);
+        byte[] bytes = await http.GetByteArrayAsync(installer).ConfigureAwait(false);
         await File.WriteAllBytesAsync(dest, bytes).ConfigureAwait(false);
 
-        // UseShellExecute so the installer's UAC elevation prompt appears.
-        Process.Start(new ProcessStartInfo { FileName = dest, UseShellExecute = true });
+        // Held open for reading only until the installer has started, so nothing replaces it
+        // between the write and the start. UseShellExecute so its UAC elevation prompt appears.
+        using (new FileStream(dest, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Process.Start(new ProcessStartInfo { FileName = dest, UseShellExecute = true });
     }
 
     /// <summary>Parses "1.7" or "1.7.0" loosely — a missing third part is patch 0.</summary>
