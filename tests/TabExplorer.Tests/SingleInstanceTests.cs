@@ -30,6 +30,9 @@ public sealed class SingleInstanceTests
             Assert.True(received.TryTake(out var path, TimeSpan.FromSeconds(10)));
             Assert.Equal("/data/photos", path);
 
+            // Here a pipe is a Unix socket, whose closing instance would still take a connection
+            // into its backlog and drop it; Windows makes the client wait for the next instance.
+            Thread.Sleep(300);
             Assert.True(SingleInstance.SendToExisting(""));
             Assert.True(received.TryTake(out var empty, TimeSpan.FromSeconds(10)));
             Assert.Null(empty);
