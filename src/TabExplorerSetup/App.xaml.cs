@@ -8,8 +8,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // Silent uninstall path for the Apps & Features "Uninstall" button.
-        if (e.Args.Any(a => a.Equals("--uninstall", System.StringComparison.OrdinalIgnoreCase) ||
-                            a.Equals("/uninstall", System.StringComparison.OrdinalIgnoreCase)))
+        if (e.Args.Any(a => a.Equals("--uninstall", StringComparison.OrdinalIgnoreCase) ||
+                            a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase)))
         {
             Installer.Uninstall();
             // Shutdown is required because no window was ever shown; returning before

@@ -183,12 +183,12 @@ public static class Installer
                                          @"Software\Classes\Folder" })
         {
             using var shell = Registry.CurrentUser.CreateSubKey($@"{verbBase}\shell");
-            using (var v = shell!.CreateSubKey(Verb))
+            using (var v = shell.CreateSubKey(Verb))
             {
-                v!.SetValue("", "Open with Tab Explorer");
+                v.SetValue("", "Open with Tab Explorer");
                 v.SetValue("Icon", exe);
                 using var cmd = v.CreateSubKey("command");
-                cmd!.SetValue("", command);
+                cmd.SetValue("", command);
             }
             // Setting the shell key's default value selects which verb a double-click runs; the
             // verb subkey must exist first for that name to resolve.
@@ -207,8 +207,8 @@ public static class Installer
             using var shell = Registry.CurrentUser.CreateSubKey($@"{verbBase}\shell");
             // Removing the default value lets the shell fall back to its standard verb; passing
             // false means an absent value is not an error.
-            try { shell!.DeleteValue("", false); } catch { }
-            try { shell!.DeleteSubKeyTree(Verb, false); } catch { }
+            try { shell.DeleteValue("", false); } catch { }
+            try { shell.DeleteSubKeyTree(Verb, false); } catch { }
         }
         WriteReplaceSetting(false);
     }
@@ -226,7 +226,7 @@ public static class Installer
             using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(obj) ? "{}" : obj);
             // Round-tripping through a dictionary keeps any other settings already in the file and
             // changes only ReplaceExplorer.
-            var dict = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object?>>(doc.RootElement.GetRawText())!;
+            var dict = JsonSerializer.Deserialize<Dictionary<string, object?>>(doc.RootElement.GetRawText())!;
             dict["ReplaceExplorer"] = replace;
             File.WriteAllText(path, JsonSerializer.Serialize(dict, new JsonSerializerOptions { WriteIndented = true }));
         }

@@ -4,7 +4,7 @@ using System.Windows.Input;
 
 namespace TabExplorer.Dialogs;
 
-public partial class InputDialog : System.Windows.Window
+public partial class InputDialog : Window
 {
     public InputDialog(string title, string prompt, string value, bool selectNameWithoutExtension = true)
     {

@@ -14,7 +14,7 @@ public sealed class InverseBoolToVisibilityConverter : IValueConverter
     /// Null and non-bool values count as false, so they leave the element visible.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is bool && (bool)value ? Visibility.Collapsed : Visibility.Visible;
+        => value is true ? Visibility.Collapsed : Visibility.Visible;
 
     /// <summary>
     /// One-way only; binding back through this converter throws.
@@ -32,13 +32,13 @@ public sealed class InverseBoolConverter : IValueConverter
     /// Null and non-bool values count as false and convert to true.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => !(value is bool && (bool)value);
+        => !(value is true);
 
     /// <summary>
     /// Negation is its own inverse, so two-way bindings round-trip with the same rule.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => !(value is bool && (bool)value);
+        => !(value is true);
 }
 
 /// <summary>Hides an element when the string is null, empty or whitespace.</summary>

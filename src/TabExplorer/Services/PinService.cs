@@ -31,7 +31,7 @@ public static class PinService
             if (!File.Exists(path))
                 return;
 
-            var items = JsonSerializer.Deserialize<System.Collections.Generic.List<PinnedItem>>(File.ReadAllText(path), JsonOptions);
+            var items = JsonSerializer.Deserialize<List<PinnedItem>>(File.ReadAllText(path), JsonOptions);
             if (items == null)
                 return;
 

@@ -76,11 +76,11 @@ public static class ThemeService
         // than edited.
         if (Application.Current.Resources[key] is SolidColorBrush existing && !existing.IsFrozen)
         {
-            existing.Color = ((SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(hex)!).Color;
+            existing.Color = ((SolidColorBrush)new BrushConverter().ConvertFrom(hex)!).Color;
             return;
         }
 
-        var brush = (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(hex)!;
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFrom(hex)!;
         brush.Freeze();
         Application.Current.Resources[key] = brush;
     }

@@ -145,7 +145,7 @@ public static class ThumbnailService
     {
         if (Cache.Count < 500)
             return;
-        foreach (var key in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(Cache.Keys, 200)))
+        foreach (var key in Cache.Keys.Take(200).ToList())
             Cache.TryRemove(key, out _);
     }
 
