@@ -20,7 +20,7 @@ public static class ShellIconService
     private const uint FileAttributeDirectory = 0x10;
     private const uint FileAttributeNormal = 0x80;
 
-    private static readonly Dictionary<string, ImageSource> SmallCache = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, ImageSource> IconCache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, string> TypeCache = new(StringComparer.OrdinalIgnoreCase);
 
     public static ImageSource? FolderSmall { get; } = GetStock("folder", isDirectory: true, small: true);
@@ -33,9 +33,9 @@ public static class ShellIconService
     public static ImageSource? FromPath(string path, bool small = true)
     {
         var key = CacheKey(path, small);
-        lock (SmallCache)
+        lock (IconCache)
         {
-            if (SmallCache.TryGetValue(key, out var cached))
+            if (IconCache.TryGetValue(key, out var cached))
                 return cached;
         }
 
@@ -43,8 +43,8 @@ public static class ShellIconService
         if (result == null)
             return null;
 
-        lock (SmallCache)
-            SmallCache[key] = result;
+        lock (IconCache)
+            IconCache[key] = result;
         return result;
     }
 
@@ -63,9 +63,9 @@ public static class ShellIconService
                     string.IsNullOrEmpty(ext);
         var key = indiv ? CacheKey(path, small) : (small ? "s:" : "l:") + ext;
 
-        lock (SmallCache)
+        lock (IconCache)
         {
-            if (SmallCache.TryGetValue(key, out var cached))
+            if (IconCache.TryGetValue(key, out var cached))
                 return cached;
         }
 
@@ -78,8 +78,8 @@ public static class ShellIconService
         if (result == null)
             return isDirectory ? FolderSmall : FileSmall;
 
-        lock (SmallCache)
-            SmallCache[key] = result;
+        lock (IconCache)
+            IconCache[key] = result;
         return result;
     }
 
@@ -131,9 +131,9 @@ public static class ShellIconService
     /// </summary>
     private static ImageSource? GetStock(string key, bool isDirectory, bool small)
     {
-        lock (SmallCache)
+        lock (IconCache)
         {
-            if (SmallCache.TryGetValue(key, out var cached))
+            if (IconCache.TryGetValue(key, out var cached))
                 return cached;
         }
 
@@ -142,8 +142,8 @@ public static class ShellIconService
         if (result == null)
             return null;
 
-        lock (SmallCache)
-            SmallCache[key] = result;
+        lock (IconCache)
+            IconCache[key] = result;
         return result;
     }
 
