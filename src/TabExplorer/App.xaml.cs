@@ -42,7 +42,7 @@ public partial class App : Application
             try { ExplorerAssociation.Enable(); } catch { /* skip silently */ }
         }
 
-        _main = new MainWindow(startPath ?? "::ThisPC");
+        _main = new MainWindow(startPath ?? KnownFolders.ThisPC);
         MainWindow = _main;
         _main.Show();
 
@@ -69,18 +69,18 @@ public partial class App : Application
     /// </summary>
     private static string ResolveStartPath(string[] args)
     {
-        if (args.Length == 0) return "::ThisPC";
+        if (args.Length == 0) return KnownFolders.ThisPC;
         string raw = args[0].Trim().Trim('"');
         // The two sentinel names pass through unchanged; a blank argument falls back to This PC.
-        if (string.IsNullOrWhiteSpace(raw) || raw == "::ThisPC" || raw == "::Pinned")
-            return string.IsNullOrWhiteSpace(raw) ? "::ThisPC" : raw;
+        if (string.IsNullOrWhiteSpace(raw) || raw == KnownFolders.ThisPC || raw == KnownFolders.Pinned)
+            return string.IsNullOrWhiteSpace(raw) ? KnownFolders.ThisPC : raw;
         try
         {
             if (Directory.Exists(raw)) return Path.GetFullPath(raw);
             // GetDirectoryName yields null for a root path, which also falls back to This PC.
-            if (File.Exists(raw))      return Path.GetDirectoryName(Path.GetFullPath(raw)) ?? "::ThisPC";
+            if (File.Exists(raw))      return Path.GetDirectoryName(Path.GetFullPath(raw)) ?? KnownFolders.ThisPC;
         }
         catch { /* bad path shape — fall back below */ }
-        return "::ThisPC";
+        return KnownFolders.ThisPC;
     }
 }
