@@ -220,10 +220,10 @@ public static class Installer
             var dir  = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Verb);
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "settings.json");
-            var obj  = File.Exists(path) ? File.ReadAllText(path) : "{}";
+            var json = File.Exists(path) ? File.ReadAllText(path) : "{}";
             // An empty or whitespace-only settings file is treated as "{}", so the first write
             // still produces a valid object.
-            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(obj) ? "{}" : obj);
+            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
             // Round-tripping through a dictionary keeps any other settings already in the file and
             // changes only ReplaceExplorer.
             var dict = JsonSerializer.Deserialize<Dictionary<string, object?>>(doc.RootElement.GetRawText())!;
