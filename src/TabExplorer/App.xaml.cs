@@ -72,7 +72,7 @@ public partial class App : Application
         if (args.Length == 0) return KnownFolders.ThisPC;
         string raw = args[0].Trim().Trim('"');
         // The two sentinel names pass through unchanged; a blank argument falls back to This PC.
-        if (string.IsNullOrWhiteSpace(raw) || raw == KnownFolders.ThisPC || raw == KnownFolders.Pinned)
+        if (string.IsNullOrWhiteSpace(raw) || KnownFolders.IsSpecial(raw))
             return string.IsNullOrWhiteSpace(raw) ? KnownFolders.ThisPC : raw;
         try
         {
